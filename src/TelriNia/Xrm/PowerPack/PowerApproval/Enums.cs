@@ -61,6 +61,11 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             [Description("Scheduled")]
             Scheduled = 4
         }
+        public enum ApprovalProcessInstanceStatusCode
+        {
+            [Description("In Progress")]
+            InProgress = 561640000
+        }
         public enum ApprovalProcessStepInstanceState
         {
             [Description("Open")]
