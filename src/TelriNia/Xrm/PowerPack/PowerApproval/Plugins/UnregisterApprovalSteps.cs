@@ -107,7 +107,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 {
                     pluginStepId = (Guid)(entities.Entities[0].Attributes["sdkmessageprocessingstepid"]);
                     returnString = Helper.Plugin.DeleteStepProcessing(orgSvc, pluginStepId);
-                    if (returnString != "Successful")
+                    if (returnString != "Success")
                         throw new Exception("Error deleting plugin steps message bus:" + returnString);
                 }
 
@@ -127,7 +127,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                     }
                     returnString = Helper.Plugin.DeleteStepProcessing(orgSvc, pluginImageId);
 
-                    if (returnString != "Successful")
+                    if (returnString != "Success")
                         throw new Exception("Error deleting plugin steps message bus:" + returnString);
                 }
             }
@@ -282,7 +282,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                     orgSvc.Delete("sdkmessageprocessingstepimage", imageEntity.Id);
                 }
                 returnString = Helper.Plugin.DeleteStepProcessing(orgSvc, pluginStepId);
-                if (returnString != "Successful")
+                if (returnString != "Success")
                     throw new Exception("Error deleting plugin steps message bus:" + returnString);
             }
         }
@@ -313,7 +313,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                     orgSvc.Delete("sdkmessageprocessingstepimage", imageEntity.Id);
                 }
                 msgValue = Helper.Plugin.DeleteStepProcessing(orgSvc, entityid);
-                if (msgValue != "Successful")
+                if (msgValue != "Success")
                     throw new Exception("Error deleting plugin steps message bus:" + msgValue);
             }
 
