@@ -60,11 +60,11 @@ foreach (var instance in instances)
 }
 
 Console.WriteLine();
-Console.WriteLine("== ApprovalProcessEngine: an approval record moved to pa_Progress 4");
-var approval = org.Create(new Entity("pa_approval") { ["pa_Progress"] = new OptionSetValue(1), ["pa_Level"] = 1 });
-Run(new ApprovalProcessEngine(), "Update", 40, new Entity("pa_approval", approval) { ["pa_Progress"] = new OptionSetValue(4) },
+Console.WriteLine("== ApprovalProcessEngine: an approval record moved to pa_progress 4");
+var approval = org.Create(new Entity("pa_approval") { ["pa_progress"] = new OptionSetValue(1), ["pa_level"] = 1 });
+Run(new ApprovalProcessEngine(), "Update", 40, new Entity("pa_approval", approval) { ["pa_progress"] = new OptionSetValue(4) },
     "PreUpdate", org.Retrieve("pa_approval", approval, new ColumnSet(true)));
-Console.WriteLine("pa_Level: " + org.Retrieve("pa_approval", approval, new ColumnSet(true))["pa_Level"] + ", emails: " + All("email").Count);
+Console.WriteLine("pa_level: " + org.Retrieve("pa_approval", approval, new ColumnSet(true))["pa_level"] + ", emails: " + All("email").Count);
 
 Console.WriteLine();
 Console.WriteLine("== UnregisterApprovalSteps: stage 10");

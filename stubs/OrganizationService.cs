@@ -112,6 +112,9 @@ namespace CrmStandIn
             }
             if (request is CreateOneToManyRequest createOneToMany)
             {
+                OneToManyRelationshipMetadata relationship = createOneToMany.OneToManyRelationship;
+                if (relationship.ReferencedAttribute != PrimaryIdAttribute(relationship.ReferencedEntity))
+                    throw new InvalidOperationException("The referenced attribute of " + relationship.SchemaName + " must be the primary key of " + relationship.ReferencedEntity + ".");
                 AddAttribute(createOneToMany.OneToManyRelationship.ReferencingEntity, createOneToMany.Lookup);
                 return new CreateOneToManyResponse();
             }
@@ -138,7 +141,9 @@ namespace CrmStandIn
         {
             if (entity.Id != Guid.Empty) return entity.Id;
             object held;
-            return entity.Attributes.TryGetValue(PrimaryIdAttribute(entity.LogicalName), out held) && held is Guid ? (Guid)held : Guid.Empty;
+            if (!entity.Attributes.TryGetValue(PrimaryIdAttribute(entity.LogicalName), out held)) return Guid.Empty;
+            if (!(held is Guid)) throw new InvalidCastException("The primary key of " + entity.LogicalName + " must be a Guid.");
+            return (Guid)held;
         }
 
         private Dictionary<Guid, Entity> Table(string entityName)

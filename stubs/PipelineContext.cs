@@ -41,7 +41,7 @@ namespace CrmStandIn
     {
         public void Trace(string format, params object[] args)
         {
-            Console.WriteLine(args == null || args.Length == 0 ? format : string.Format(CultureInfo.InvariantCulture, format, args));
+            Console.WriteLine(args == null ? format : string.Format(CultureInfo.InvariantCulture, format, args));
         }
     }
 

@@ -16,10 +16,10 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Tests
         {
             if (licenseKey != null)
                 pipeline.Org.Create(new Entity("msdyn_poconfiguration") { ["msdyn_name"] = "PowerApproval", ["msdyn_licensekey"] = licenseKey });
-            var approval = pipeline.Org.Create(new Entity("pa_approval") { ["pa_Progress"] = new OptionSetValue(1), ["pa_Level"] = 1 });
+            var approval = pipeline.Org.Create(new Entity("pa_approval") { ["pa_progress"] = new OptionSetValue(1), ["pa_level"] = 1 });
             var preImage = pipeline.Org.Retrieve("pa_approval", approval, new ColumnSet(true));
-            var thrown = pipeline.Run(new ApprovalProcessEngine(), "Update", 40, new Entity("pa_approval", approval) { ["pa_Progress"] = new OptionSetValue(4) }, "PreUpdate", preImage);
-            Assert.Equal(1, pipeline.Org.Retrieve("pa_approval", approval, new ColumnSet(true))["pa_Level"]);
+            var thrown = pipeline.Run(new ApprovalProcessEngine(), "Update", 40, new Entity("pa_approval", approval) { ["pa_progress"] = new OptionSetValue(4) }, "PreUpdate", preImage);
+            Assert.Equal(1, pipeline.Org.Retrieve("pa_approval", approval, new ColumnSet(true))["pa_level"]);
             Assert.Empty(pipeline.All("email"));
             return thrown;
         }

@@ -30,7 +30,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Tests
             var saved = pipeline.Org.Create(step);
             var rename = new Entity(step.LogicalName, saved) { ["poappr_name"] = new string('x', 300) };
             Assert.Null(pipeline.Run(new ApprovalStepDuplicate(), "Update", 20, rename, "approvalStepImage", step));
-            Assert.Equal(new string('x', 254), rename["poappr_name"]);
+            Assert.Equal(new string('x', 255), rename["poappr_name"]);
         }
 
         [Fact]

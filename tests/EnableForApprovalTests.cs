@@ -1,3 +1,4 @@
+using System.Xml.Linq;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
@@ -36,12 +37,26 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Tests
         {
             Assert.Null(StatusChange(561640000, 561640001));
 
-            Assert.Equal(new[] { "name:String", "ppp_fa_approvedby:Lookup", "ppp_fa_approvallevel:Integer", "ppp_fa_approvalstatus:Picklist", "ppp_fa_submittedby:Lookup" }, AccountFields());
+            Assert.Equal(new[] { "name:String", "ppp_fa_approvedby:Lookup", "ppp_fa_approvallevel:Integer", "ppp_fa_approvalstatus:Picklist", "ppp_fa_submittedby:Lookup", "ppp_fa_justification:String" }, AccountFields());
             var step = Assert.Single(pipeline.All("sdkmessageprocessingstep"));
             Assert.Equal("ppp_fa_approvalstatus", step["filteringattributes"]);
             Assert.Equal(PluginConstants.APPROVALENTITYLIST_PLUGINTYPENAME + " - account", step["name"]);
             var form = Assert.Single(pipeline.All("systemform"));
             Assert.Equal("Approval Form", form["name"]);
+            Assert.NotEqual(step.Id, form.Id);
+            Assert.Equal(2, ((OptionSetValue)form["type"]).Value);
+            Assert.Equal("account", form["objecttypecode"]);
+            Assert.Equal(new[] { "ppp_fa_approvedby", "ppp_fa_approvallevel", "ppp_fa_approvalstatus", "ppp_fa_submittedby", "ppp_fa_justification" },
+                XDocument.Parse((string)form["formxml"]).Descendants("control").Select(c => (string)c.Attribute("datafieldname")));
+        }
+
+        [Fact]
+        public void AnExistingFieldOfTheSameTypeIsKept()
+        {
+            pipeline.Org.DeclareAttributes("account", new StringAttributeMetadata { LogicalName = "ppp_fa_justification" });
+
+            Assert.Null(StatusChange(561640000, 561640001));
+            Assert.Single(AccountFields(), "ppp_fa_justification:String");
         }
 
         [Fact]

@@ -62,12 +62,12 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                         int oldState = -1;
                         int newState = -1;
 
-                        // Any update that reaches this point without pa_Progress in the target
+                        // Any update that reaches this point without pa_progress in the target
                         // throws and fails the save, even if no approval is happening.
-                        if (ApprovalRecord.Attributes.Contains("pa_Progress") && ApprovalRecord.GetAttributeValue<OptionSetValue>("pa_Progress") != null)
+                        if (ApprovalRecord.Attributes.Contains("pa_progress") && ApprovalRecord.GetAttributeValue<OptionSetValue>("pa_progress") != null)
                         {
 
-                            newState = ApprovalRecord.GetAttributeValue<OptionSetValue>("pa_Progress").Value;
+                            newState = ApprovalRecord.GetAttributeValue<OptionSetValue>("pa_progress").Value;
                         }
                         else
                         {
@@ -76,13 +76,13 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                             throw new InvalidPluginExecutionException("Approval record state is not provided .");
                         }
 
-                        if (PreApprovalRecord != null && PreApprovalRecord.Attributes.Contains("pa_Progress"))
+                        if (PreApprovalRecord != null && PreApprovalRecord.Attributes.Contains("pa_progress"))
                         {
 
-                            // If the pre-image has no pa_Progress, oldState stays -1, so a record
+                            // If the pre-image has no pa_progress, oldState stays -1, so a record
                             // with no earlier state that is set straight to 4 still counts as a
                             // transition.
-                            oldState = PreApprovalRecord.GetAttributeValue<OptionSetValue>("pa_Progress").Value;
+                            oldState = PreApprovalRecord.GetAttributeValue<OptionSetValue>("pa_progress").Value;
                         }
 
                         tracer.Trace("Old :\t" + oldState.ToString(CultureInfo.CurrentCulture) + "\t New :\t" + newState.ToString(CultureInfo.CurrentCulture));
@@ -125,11 +125,11 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         {
             //Target approval record - Guid, lookup
 
-            EntityReference targetReference = Helper.GetAttributeValue<EntityReference>("pa_Regarding", approvalRecord, preImageApprovalRecord, null);
-            EntityReference lastReference = Helper.GetAttributeValue<EntityReference>("pa_Approver", approvalRecord, preImageApprovalRecord, null);
-            EntityReference caller = Helper.GetAttributeValue<EntityReference>("pa_RequestedBy", approvalRecord, preImageApprovalRecord, null);
+            EntityReference targetReference = Helper.GetAttributeValue<EntityReference>("pa_regarding", approvalRecord, preImageApprovalRecord, null);
+            EntityReference lastReference = Helper.GetAttributeValue<EntityReference>("pa_approver", approvalRecord, preImageApprovalRecord, null);
+            EntityReference caller = Helper.GetAttributeValue<EntityReference>("pa_requestedby", approvalRecord, preImageApprovalRecord, null);
             // A missing level is treated as 0, so the update below writes 1 for it.
-            int? currentLevel = Helper.GetAttributeValue<int?>("pa_Level", approvalRecord, preImageApprovalRecord, null);
+            int? currentLevel = Helper.GetAttributeValue<int?>("pa_level", approvalRecord, preImageApprovalRecord, null);
 
             if (!currentLevel.HasValue)
                 currentLevel = 0;
@@ -215,18 +215,16 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 // pa_cc is copied unchanged, so it must already hold a value the email's cc field
                 // accepts.
                 email.Attributes["cc"] = approvalFlow.Attributes["pa_cc"];
-                email.Attributes["pa_Level"] = currentApprovalLevel;
+                email.Attributes["pa_level"] = currentApprovalLevel;
                 email.Attributes["regardingobjectid"] = currentApprovalRecord;
-                // The indexer requires the key to be present in the retrieved row. An attribute
-                // the server returns without a value is absent and throws, rather than being
-                // skipped by the null check.
-                if (approvalFlow.Attributes["pa_lastapprovalid"] != null)
+                // An attribute the server returns without a value is absent from the row, and is
+                // skipped like a null one.
+                if (approvalFlow.GetAttributeValue<object>("pa_lastapprovalid") != null)
                 {
                     email.Attributes["to"] = approvalFlow.Attributes["pa_lastapprovalid"];
-                    // The list is ordered by pa_lastapprovalid ascending, so only the row whose
-                    // pa_regardingobjectid equals the first row's id is marked final. The cast
-                    // requires that attribute to hold a Guid.
-                    if ((Guid)approvalFlow.Attributes["pa_regardingobjectid"] == lstApprovalWorkFlow[0].ToEntityReference().Id)
+                    // Only the row whose pa_regardingobjectid lookup is the current approval
+                    // record is marked final.
+                    if (approvalFlow.GetAttributeValue<EntityReference>("pa_regardingobjectid")?.Id == currentApprovalRecord.Id)
                     {
                         email.Attributes["pa_status"] = new OptionSetValue(561640000); //final
                     }
@@ -237,12 +235,10 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 }
 
                 tracer.Trace("Befor get value for email response and sender");
-                // The arguments are passed by position. lastStepOwner fills the callee's caller
-                // slot, and emailResponse fills its lastStepOwner slot. Each flow row therefore
-                // sees the reference resolved for the row before it. On the first row that
-                // reference is an empty one with Guid.Empty, so option 936710001 on the first row
-                // throws.
-                emailResponse = GetReceipientAndSender(service, tracer, targetRecord, lastStepOwner, emailResponse, approvalFlow);
+                // The arguments are passed by position. lastStepOwner, the requester, fills the
+                // callee's caller slot, and the row's own pa_lastapprovalid fills its lastStepOwner
+                // slot, which option 936710001 uses.
+                emailResponse = GetReceipientAndSender(service, tracer, targetRecord, lastStepOwner, approvalFlow.GetAttributeValue<object>("pa_lastapprovalid") as EntityReference, approvalFlow);
 
                 if (emailResponse != null)
                 {
@@ -264,7 +260,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 // been checked for null there.
                 if (lastStepOwner != null)
                 {
-                    email.Attributes["pa_RequestedBy"] = lastStepOwner;
+                    email.Attributes["pa_requestedby"] = lastStepOwner;
                 }
                 #endregion
 
@@ -275,9 +271,12 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 req.Requests.Add(createRequest);
 
             }
-            // The whole batch stops at the first failed create because ContinueOnError is false.
-            // Since ReturnResponses is false, the response carries no ids for the new emails.
+            // The whole batch stops at the first failed create because ContinueOnError is false,
+            // and that fault is raised here. Since ReturnResponses is false, the response carries
+            // no ids for the new emails.
             OrganizationResponse res = service.Execute(req);
+            if (((ExecuteMultipleResponse)res).IsFaulted)
+                throw new InvalidPluginExecutionException(((ExecuteMultipleResponse)res).Responses[0].Fault.Message);
         }
 
         /// <summary>
@@ -287,7 +286,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         /// <param name="tracer">instance of tracing service</param>
         /// <param name="targetRecord">reference of the approver</param>
         /// <param name="caller">reference of the user who requested the approval</param>
-        /// <param name="lastStepOwner">user or queue resolved for the previous approval flow step</param>
+        /// <param name="lastStepOwner">fixed user or queue set on the approval flow record</param>
         /// <param name="approvalFlow">approval flow record</param>
         /// <returns>entity reference of either user or queue</returns>
         private static EntityReference GetReceipientAndSender(IOrganizationService service, ITracingService tracer, EntityReference targetRecord,
@@ -316,8 +315,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             else if (opset.Value == 936710001)//fixed user /queue referencee
             {
                 tracer.Trace("Before get simpleQueueAndUserID");
-                // For this option, the value used is the reference resolved for the previous flow
-                // row, not a value stored on the row itself.
+                // For this option, the value used is the reference stored on the flow row itself.
                 if (lastStepOwner == null || lastStepOwner.Id == Guid.Empty)
                 {
                     throw new InvalidPluginExecutionException("Approver (user/queue) set on approval flow is null");
@@ -329,7 +327,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 tracer.Trace("Before get flowresult");
                 // For options 936710000 and 936710004, the reference is returned as stored. It is
                 // not passed through the user-to-queue lookup.
-                if (approvalFlow.Attributes["pa_from"] == null)
+                if (approvalFlow.GetAttributeValue<EntityReference>("pa_from") == null)
                 {
                     throw new InvalidPluginExecutionException("approvalFlow result is null");
                 }
@@ -338,7 +336,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             else if (opset.Value == 936710004)// lst approval flow result
             {
                 tracer.Trace("Before get manager");
-                if (approvalFlow.Attributes["pa_to"] == null)
+                if (approvalFlow.GetAttributeValue<EntityReference>("pa_to") == null)
                 {
                     throw new InvalidPluginExecutionException("approvalFlow result is null");
                 }
@@ -392,7 +390,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 queue = service.Retrieve("queue", id.Id, new ColumnSet(new string[] { "queueid", "name" }));
                 //queue - user
                 if (queue != null && queue.Attributes["queueid"] != null)
-                    email = (EntityReference)queue.Attributes["queueid"];
+                    email = new EntityReference("queue", (Guid)queue.Attributes["queueid"]);
             }
             // Both branches end here, so this method never returns null.
             if (email == null)
@@ -414,7 +412,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             Entity entity = new Entity(approvalRecord.LogicalName, approvalRecord.Id);
              // currentLevel always has a value here because EngineStart defaults it to 0, so the
              // sum is never null.
-             entity["pa_Level"] = currentLevel + 1;
+             entity["pa_level"] = currentLevel + 1;
             service.Update(entity);
         }
 
@@ -436,9 +434,8 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             accountQuery.ColumnSet = set;
 
             // The filter matches only the id, not the entity type of the regarding reference.
-            accountQuery.Criteria.AddCondition("pa_Regarding", ConditionOperator.Equal, myEntityReference.Id);
-            // The ascending order here is what makes the first row the reference point for the
-            // final status when the emails are built.
+            accountQuery.Criteria.AddCondition("pa_regarding", ConditionOperator.Equal, myEntityReference.Id);
+            // The emails are built in this order.
             accountQuery.AddOrder("pa_lastapprovalid", OrderType.Ascending);
             // NoLock reads without waiting on locks, so flow rows changed in another open
             // transaction may be seen in their uncommitted state.

@@ -70,7 +70,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         {
             Dictionary<string, AttributeTypeCode> lrslst = new Dictionary<string, AttributeTypeCode>();
             lrslst.Add("ownerid", AttributeTypeCode.Lookup);
-            lrslst.Add("name", AttributeTypeCode.Integer);
+            lrslst.Add("name", AttributeTypeCode.String);
             lrslst.Add("poappr_recordurl", AttributeTypeCode.Picklist);
             lrslst.Add("displayname", AttributeTypeCode.Lookup);
             lrslst.Add("poappr_approversemailids", AttributeTypeCode.Owner);

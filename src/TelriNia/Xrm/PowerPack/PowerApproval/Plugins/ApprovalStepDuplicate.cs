@@ -113,9 +113,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                                                                approvalName,
                                                                entity.Name);
 
-                    // Values longer than 255 characters are cut to 254, so a 300-character name is
-                    // stored as its first 254 characters.
-                    target.Attributes[Resource_PowerApprovalPlugins.ApprovalName] = approvalNameEntity.Length > 255 ? approvalNameEntity.Substring(0, 254) : approvalNameEntity;
+                    // Values longer than 255 characters are cut to 255, so a 300-character name is
+                    // stored as its first 255 characters.
+                    target.Attributes[Resource_PowerApprovalPlugins.ApprovalName] = approvalNameEntity.Length > 255 ? approvalNameEntity.Substring(0, 255) : approvalNameEntity;
                 }
 
             }

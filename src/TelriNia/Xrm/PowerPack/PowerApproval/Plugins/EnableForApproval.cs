@@ -79,7 +79,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                     // value that moves to 561640001 is ignored.
                     if (oldValue.Value == 561640000 && newValue.Value == 561640001)
                     {
-                        tracer.Trace("EnableForApproval has detected an enablement request for approval; changing the metadata for entity {0}...", new object[] { });
+                        tracer.Trace("EnableForApproval has detected an enablement request for approval; changing the metadata for entity {0}...", new object[] { entityName });
 
                         SetupApprovalAttributes(tracer, organizationService, entityName);
                     }
@@ -113,7 +113,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             requiredAttributes.Add("ppp_fa_approvallevel", AttributeTypeCode.Integer);
             requiredAttributes.Add("ppp_fa_approvalstatus", AttributeTypeCode.Picklist);
             requiredAttributes.Add("ppp_fa_submittedby", AttributeTypeCode.Lookup);
-            requiredAttributes.Add("ppp_fa_justification", AttributeTypeCode.Owner);
+            requiredAttributes.Add("ppp_fa_justification", AttributeTypeCode.String);
             return requiredAttributes;
         }
 
@@ -186,7 +186,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                                        Unshare = CascadeType.NoCascade,
                                    },
                                    ReferencedEntity = "systemuser",
-                                   ReferencedAttribute = "ppp_fa_approvedby",
+                                   ReferencedAttribute = "systemuserid",
                                    ReferencingEntity = entityName,
                                    SchemaName = "ppp_fa_approvedby_" + entityName,
                                }
@@ -278,7 +278,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                                        Unshare = CascadeType.NoCascade,
                                    },
                                    ReferencedEntity = "systemuser",
-                                   ReferencedAttribute = "ppp_fa_submittedby",
+                                   ReferencedAttribute = "systemuserid",
                                    ReferencingEntity = entityName,
                                    SchemaName = "ppp_fa_submittedby_" + entityName,
                                }
@@ -286,6 +286,23 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
 
                         service.Execute(createRequest);
 
+                        tracer.Trace("Attribute {0} created", new object[] { kvp.Key });
+                    }
+                    else if (kvp.Key.Equals("ppp_fa_justification", StringComparison.OrdinalIgnoreCase))
+                    {
+                        var createStringAttributeRequest = new CreateAttributeRequest
+                        {
+                            EntityName = entityName,
+                            Attribute = new StringAttributeMetadata
+                            {
+                                SchemaName = "ppp_fa_justification",
+                                DisplayName = new Label("Justification", 1033),
+                                Description = new Label("Justification for this entity.", 1033),
+                                RequiredLevel = new AttributeRequiredLevelManagedProperty(AttributeRequiredLevel.None),
+                                MaxLength = 100,
+                            },
+                        };
+                        service.Execute(createStringAttributeRequest);
                         tracer.Trace("Attribute {0} created", new object[] { kvp.Key });
                     }
                 }
@@ -381,7 +398,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             var requiredAttributes2 = requiredAttributes.Where(x => x.Key == "ppp_fa_approvalstatus").ToDictionary(t => t.Key, t => t.Value);
 
             //Add a new request step
-            approvalSystemForm = CreateApprovalProcessingStep(service, entityName, "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", pluginMessageId, pluginTypeId, sdkMessageFilterId, requiredAttributes2);
+            CreateApprovalProcessingStep(service, entityName, "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", pluginMessageId, pluginTypeId, sdkMessageFilterId, requiredAttributes2);
             tracer.Trace("Step 1 created for plugin", new object[] { "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", entityName });
 
             //Create a system form for the entity
@@ -456,8 +473,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             {
                 sdkmessageprocessingstep1.Attributes["sdkmessagefilterid"] = new EntityReference("sdkmessagefilter", sdkMessageFilterId);
             }
-            // The id of the new step is returned to the caller, which passes it on to
-            // UpdateSystemForm.
+            // The id of the new step is returned to the caller.
             Guid sdkmessageprocessingstep1Id = service.Create(sdkmessageprocessingstep1);
             return sdkmessageprocessingstep1Id;
         }
@@ -468,12 +484,14 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             systemForm.LogicalName = "systemform";
             systemForm.Attributes["name"] = "Approval Form";
             systemForm.Attributes["description"] = "Approval Form";
-            systemForm.Attributes["type"] = "Target";
-            systemForm.Attributes["objecttypecode"] = new OptionSetValue(0);
-            // Field names are joined with commas, e.g.
-            // "ppp_fa_approvedby,ppp_fa_approvallevel,...", in the same order as the dictionary.
-            systemForm.Attributes["formxml"] = string.Join(",", requiredAttributes.Select(c => c.Key).ToArray());
-            systemForm.Attributes["systemformid"] = new EntityReference("sdkmessageprocessingstep", systemFormId);
+            // Type 2 is a main form, for the record type being enabled.
+            systemForm.Attributes["type"] = new OptionSetValue(2);
+            systemForm.Attributes["objecttypecode"] = entityName;
+            // One tab and section with a row for each field, in the same order as the dictionary.
+            systemForm.Attributes["formxml"] = "<form><tabs><tab><columns><column width=\"100%\"><sections><section><rows>"
+                + string.Concat(requiredAttributes.Select(c => string.Format("<row><cell><control id=\"{0}\" datafieldname=\"{0}\" /></cell></row>", c.Key)))
+                + "</rows></section></sections></column></columns></tab></tabs></form>";
+            systemForm.Id = systemFormId;
             // Every call creates a new record. Nothing here checks whether a matching one already
             // exists.
             Guid saved = service.Create(systemForm);

@@ -218,6 +218,8 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 if (requestWithResults.Requests.Count > 0)
                 {
                     ExecuteMultipleResponse responseWithResults = (ExecuteMultipleResponse)orgSvc.Execute(requestWithResults);
+                    if (responseWithResults.IsFaulted)
+                        throw new InvalidPluginExecutionException(responseWithResults.Responses[0].Fault.Message);
                     // The batch is cleared after each entity, so requests never carry over to the
                     // next entity.
                     requestWithResults.Requests.Clear();
