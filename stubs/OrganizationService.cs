@@ -115,7 +115,7 @@ namespace CrmStandIn
                 OneToManyRelationshipMetadata relationship = createOneToMany.OneToManyRelationship;
                 if (relationship.ReferencedAttribute != PrimaryIdAttribute(relationship.ReferencedEntity))
                     throw new InvalidOperationException("The referenced attribute of " + relationship.SchemaName + " must be the primary key of " + relationship.ReferencedEntity + ".");
-                AddAttribute(createOneToMany.OneToManyRelationship.ReferencingEntity, createOneToMany.Lookup);
+                AddAttribute(relationship.ReferencingEntity, createOneToMany.Lookup);
                 return new CreateOneToManyResponse();
             }
             throw new NotSupportedException(request.RequestName + " is not supported by the stand-in.");

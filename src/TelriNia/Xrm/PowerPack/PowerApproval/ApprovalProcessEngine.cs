@@ -274,9 +274,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             // The whole batch stops at the first failed create because ContinueOnError is false,
             // and that fault is raised here. Since ReturnResponses is false, the response carries
             // no ids for the new emails.
-            OrganizationResponse res = service.Execute(req);
-            if (((ExecuteMultipleResponse)res).IsFaulted)
-                throw new InvalidPluginExecutionException(((ExecuteMultipleResponse)res).Responses[0].Fault.Message);
+            ExecuteMultipleResponse res = (ExecuteMultipleResponse)service.Execute(req);
+            if (res.IsFaulted)
+                throw new InvalidPluginExecutionException(res.Responses[0].Fault.Message);
         }
 
         /// <summary>
