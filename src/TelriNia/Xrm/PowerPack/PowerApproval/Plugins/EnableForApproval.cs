@@ -71,13 +71,13 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                     if (newValue == null || oldValue == null || oldValue.Value == newValue.Value)
                         return;
 
-                    // Only a change to 561640001 continues. Every other new value ends the run.
-                    if (newValue.Value != 561640001)
+                    // Only a change to Registered continues. Every other new value ends the run.
+                    if (newValue.Value != (int)Enums.ApprovarEntityListStatuscodeValues.Registered)
                         return;
 
-                    // Setup runs only for the move from 561640000 to 561640001. Any other old
-                    // value that moves to 561640001 is ignored.
-                    if (oldValue.Value == 561640000 && newValue.Value == 561640001)
+                    // Setup runs only for the move from Draft to Registered. Any other old
+                    // value that moves to Registered is ignored.
+                    if (oldValue.Value == (int)Enums.ApprovarEntityListStatuscodeValues.Draft && newValue.Value == (int)Enums.ApprovarEntityListStatuscodeValues.Registered)
                     {
                         tracer.Trace("EnableForApproval has detected an enablement request for approval; changing the metadata for entity {0}...", new object[] { entityName });
 
@@ -454,14 +454,13 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             sdkmessageprocessingstep1.LogicalName = "sdkmessageprocessingstep";
             sdkmessageprocessingstep1.Attributes["name"] = string.Format("{0} - {1}", strStepName, entityName);
             sdkmessageprocessingstep1.Attributes["configuration"] = "";
-            // Mode 0 makes the step synchronous. Together with stage 40 (post-operation), the step
-            // runs after the core update, inside the same transaction.
-            sdkmessageprocessingstep1.Attributes["mode"] = new OptionSetValue(0);
+            // A synchronous step at the post-operation stage runs after the core update, inside
+            // the same transaction.
+            sdkmessageprocessingstep1.Attributes["mode"] = new OptionSetValue((int)Enums.SdkStepMode.Synchronous);
             // Rank 1 sets this step's order among other steps registered at the same stage.
             sdkmessageprocessingstep1.Attributes["rank"] = 1;
-            sdkmessageprocessingstep1.Attributes["stage"] = new OptionSetValue(40);
-            // A supported deployment of 0 means the step runs on the server only.
-            sdkmessageprocessingstep1.Attributes["supporteddeployment"] = new OptionSetValue(0);
+            sdkmessageprocessingstep1.Attributes["stage"] = new OptionSetValue((int)Enums.SdkStepStage.PostOperation);
+            sdkmessageprocessingstep1.Attributes["supporteddeployment"] = new OptionSetValue((int)Enums.SdkStep_SupportedDeployment.ServerOnly);
             sdkmessageprocessingstep1.Attributes["sdkmessageid"] = new EntityReference("sdkmessage", sdkMessageId);
             sdkmessageprocessingstep1.Attributes["plugintypeid"] = new EntityReference("plugintype", pluginTypeId);
             // The keys are joined with commas. With the single key passed in above, the result is

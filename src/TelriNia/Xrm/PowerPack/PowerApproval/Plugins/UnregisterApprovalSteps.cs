@@ -50,9 +50,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 
                 tracingService.Trace("context" + context.Stage.ToString(), new object[0]);
 
-                // Stage 10 is the pre-validation stage; at any other stage the plug-in only traces
-                // and returns without deleting anything.
-                if (context.Stage == 10)
+                // At any stage other than pre-validation the plug-in only traces and returns
+                // without deleting anything.
+                if (context.Stage == (int)Enums.SdkStepStage.PreValidation)
                 {
                     // STEP: Delete Plugin Steps
                     DeletePluginSteps(service, tracingService);
