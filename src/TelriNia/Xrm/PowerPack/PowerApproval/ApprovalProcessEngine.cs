@@ -105,12 +105,12 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 tracer.Trace("InvalidPluginExecutionException {0}", exception.ToString());
                 // This rewraps the exception and keeps its message as is. Other exceptions get the
                 // "Exception :: " prefix so the caller can tell the two apart.
-                throw new InvalidPluginExecutionException(exception.Message.ToString(), exception);
+                throw new InvalidPluginExecutionException(exception.Message, exception);
             }
             catch (Exception exc)
             {
                 tracer.Trace("Exception {0}", exc.ToString());
-                throw new InvalidPluginExecutionException("Exception :: " + exc.Message.ToString(), exc);
+                throw new InvalidPluginExecutionException("Exception :: " + exc.Message, exc);
             }
         }
 
@@ -189,14 +189,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                                              EntityReference lastStepOwner, int? currentApprovalLevel, List<Entity> lstApprovalWorkFlow)
         {
 
-            EntityCollection emailEntities = new EntityCollection();
-            #region Variable
-            EntityReference emailResponse = new EntityReference();
-            #endregion
-
-            ExecuteMultipleRequest req = null;
-
-            req = new ExecuteMultipleRequest()
+            ExecuteMultipleRequest req = new ExecuteMultipleRequest()
             {
                 Settings = new ExecuteMultipleSettings()
                 {
@@ -238,7 +231,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 // The arguments are passed by position. lastStepOwner, the requester, fills the
                 // callee's caller slot, and the row's own pa_lastapprovalid fills its lastStepOwner
                 // slot, which option 936710001 uses.
-                emailResponse = GetReceipientAndSender(service, tracer, targetRecord, lastStepOwner, approvalFlow.GetAttributeValue<object>("pa_lastapprovalid") as EntityReference, approvalFlow);
+                EntityReference emailResponse = GetReceipientAndSender(service, tracer, targetRecord, lastStepOwner, approvalFlow.GetAttributeValue<object>("pa_lastapprovalid") as EntityReference, approvalFlow);
 
                 if (emailResponse != null)
                 {
@@ -364,10 +357,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             if (id.LogicalName == "systemuser")
             {
                 tracer.Trace("Request user's queue to send request to ::{0}", id.Id);
-                Entity user = new Entity();
-                user.LogicalName = "systemuser";
-
-                user = service.Retrieve("systemuser", id.Id, new ColumnSet(new string[] { "systemuserid", "queueid" }));
+                Entity user = service.Retrieve("systemuser", id.Id, new ColumnSet(new string[] { "systemuserid", "queueid" }));
                 //user by himself - manager/queue
                 if (user.Attributes.Contains("queueid"))
                 {
@@ -383,11 +373,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             else if (id.LogicalName == "queue")
             {
                 tracer.Trace("Request queue to send request to ::{0}", id.Id);
-                Entity queue = new Entity();
-                queue.LogicalName = "queue";
                 // Retrieve throws if the queue does not exist, so the null test after it only
                 // matters for the queueid value.
-                queue = service.Retrieve("queue", id.Id, new ColumnSet(new string[] { "queueid", "name" }));
+                Entity queue = service.Retrieve("queue", id.Id, new ColumnSet(new string[] { "queueid", "name" }));
                 //queue - user
                 if (queue != null && queue.Attributes["queueid"] != null)
                     email = new EntityReference("queue", (Guid)queue.Attributes["queueid"]);
@@ -477,7 +465,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             if (serverProfiles != null && serverProfiles.Entities.Count > 0)
             {
                 // The aliased value is read as an int, so pa_level must be a whole-number column.
-                if (serverProfiles[0].Contains("approvallevel") && (AliasedValue)serverProfiles[0]["approvallevel"] != null)
+                if (serverProfiles[0].Contains("approvallevel") && serverProfiles[0]["approvallevel"] != null)
                     count = (int)((AliasedValue)serverProfiles[0]["approvallevel"]).Value;
             }
             else
@@ -486,7 +474,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             }
 
 
-            return (count > 0 ? (bool)true : (bool)false);
+            return count > 0;
 
         }
     }

@@ -201,8 +201,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                         qry.Criteria.AddCondition("statecode", ConditionOperator.Equal, 0);
 
                     }
-                    EntityCollection recs = null;
-                    recs = service.RetrieveMultiple(qry);
+                    EntityCollection recs = service.RetrieveMultiple(qry);
                     if (null != recs)
                     {
                         if (recs.Entities.Count > 0)
@@ -264,8 +263,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             }
             public static Guid GetPluginMessageId(IOrganizationService service, string pluginMessageName)
             {
-                Guid messageId = GetGuidByName(service, "sdkmessage", "name", pluginMessageName, "sdkmessageid");
-                return messageId;
+                return GetGuidByName(service, "sdkmessage", "name", pluginMessageName, "sdkmessageid");
             }
             /// <summary>
             /// Finds steps only by the exact name "&lt;pluginTypeName&gt; of: &lt;messageName&gt;
@@ -278,8 +276,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 query.ColumnSet.AddColumns("name", "sdkmessageprocessingstepid", "configuration");
                 query.Criteria = new FilterExpression();
                 query.Criteria.AddCondition("name", ConditionOperator.Equal, pluginTypeName + " of: " + messageName + " of: " + entityLogicalName);
-                EntityCollection ec = service.RetrieveMultiple(query);
-                return ec;
+                return service.RetrieveMultiple(query);
             }
 
 
@@ -310,8 +307,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 query.ColumnSet.AddColumns("entityalias", "sdkmessageprocessingstepid");
                 query.Criteria = new FilterExpression();
                 query.Criteria.AddCondition("sdkmessageprocessingstepid", ConditionOperator.Equal, stepProcess.ToString());
-                EntityCollection ec = service.RetrieveMultiple(query);
-                return ec;
+                return service.RetrieveMultiple(query);
             }
 
         }

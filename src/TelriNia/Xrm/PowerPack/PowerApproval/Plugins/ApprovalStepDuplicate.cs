@@ -124,12 +124,12 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 // Every failure is passed on as InvalidPluginExecutionException with a prefixed
                 // message, so the platform shows it to the user and rolls back the save.
                 tracingService.Trace(Resource_PowerApprovalPlugins.Strings_3051, ex);
-                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_3128 + ex.Message.ToString(), ex);
+                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_3128 + ex.Message, ex);
             }
             catch (Exception ex)
             {
                 tracingService.Trace(Resource_PowerApprovalPlugins.Strings_3253, ex);
-                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_1791 + ex.Message.ToString(), ex);
+                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_1791 + ex.Message, ex);
             }
         }
 

@@ -101,12 +101,12 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             catch (InvalidPluginExecutionException ex)
             {
                 tracingService.Trace(Resource_PowerApprovalPlugins.Strings_3878, ex);
-                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_3128 + ex.Message.ToString(), ex);
+                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_3128 + ex.Message, ex);
             }
             catch (Exception ex)
             {
                 tracingService.Trace(Resource_PowerApprovalPlugins.Strings_3989, ex);
-                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_1791 + ex.Message.ToString(), ex);
+                throw new InvalidPluginExecutionException(Resource_PowerApprovalPlugins.Strings_1791 + ex.Message, ex);
             }
         }
 

@@ -91,14 +91,14 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 // Any exception thrown out of a synchronous plugin cancels the triggering
                 // operation. Wrapping every failure as InvalidPluginExecutionException makes the
                 // platform show this message to the user.
-                throw new InvalidPluginExecutionException("An exception has occurred: " + ex.Message.ToString(), ex);
+                throw new InvalidPluginExecutionException("An exception has occurred: " + ex.Message, ex);
             }
             catch (Exception ex)
             {
                 tracer.Trace("EnableForApproval.Execute - Exception:{0}", new object[] { ex.ToString() });
                 // Other exceptions, such as metadata or query failures, are wrapped the same way
                 // so the user sees one consistent error type.
-                throw new InvalidPluginExecutionException("An exception has occured: " + ex.Message.ToString(), ex);
+                throw new InvalidPluginExecutionException("An exception has occured: " + ex.Message, ex);
             }
         }
 
@@ -192,7 +192,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                                }
                            };
 
-                        var response1 = service.Execute(createRequest);
+                        service.Execute(createRequest);
 
                         tracer.Trace("Attribute {0} created", new object[] { kvp.Key });
                     }
@@ -213,7 +213,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                                 MinValue = 0,
                             },
                         };
-                        var response3 = service.Execute(createIntegerAttributeRequest);
+                        service.Execute(createIntegerAttributeRequest);
                         tracer.Trace("Attribute {0} created", new object[] { kvp.Key });
                     }
                     else if (kvp.Key.Equals("ppp_fa_approvalstatus", StringComparison.OrdinalIgnoreCase))
@@ -356,7 +356,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 }
                 else
                 {
-                    var saved2 = UpdateSystemForm(service, entityName, requiredAttributes, approvalSystemForm);
+                    UpdateSystemForm(service, entityName, requiredAttributes, approvalSystemForm);
                     tracer.Trace("System form created with id {0}", new object[] { "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", entityName });
                 }
                 return;
@@ -408,10 +408,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
 
         private static Guid GetApprovalForm(IOrganizationService service, string entityName)
         {
-            string strFetch = string.Empty;
             // SecurityElement.Escape escapes XML special characters in the record type name, so
             // the FetchXML stays well formed.
-            strFetch = string.Format("<fetch version='1.0' mapping='logical' output-format='xml-platform' distinct='false'>" + "<entity name='systemform'>" + "<attribute name='systemformid' />" + "<filter type='and'>" + "<condition attribute='isdefault' operator='eq' value='1' />" + "<condition attribute='name' operator='eq' value='Approval Form' />" + "<condition attribute='objecttypecode' operator='eq' value='{0}' />" + "</filter>" + "</entity>" + "</fetch>", SecurityElement.Escape(entityName));
+            string strFetch = string.Format("<fetch version='1.0' mapping='logical' output-format='xml-platform' distinct='false'>" + "<entity name='systemform'>" + "<attribute name='systemformid' />" + "<filter type='and'>" + "<condition attribute='isdefault' operator='eq' value='1' />" + "<condition attribute='name' operator='eq' value='Approval Form' />" + "<condition attribute='objecttypecode' operator='eq' value='{0}' />" + "</filter>" + "</entity>" + "</fetch>", SecurityElement.Escape(entityName));
             EntityCollection ecc = service.RetrieveMultiple(new FetchExpression(strFetch));
             // When more than one form matches, the first row returned is used.
             if (ecc != null && ecc.Entities.Count > 0)
@@ -473,8 +472,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 sdkmessageprocessingstep1.Attributes["sdkmessagefilterid"] = new EntityReference("sdkmessagefilter", sdkMessageFilterId);
             }
             // The id of the new step is returned to the caller.
-            Guid sdkmessageprocessingstep1Id = service.Create(sdkmessageprocessingstep1);
-            return sdkmessageprocessingstep1Id;
+            return service.Create(sdkmessageprocessingstep1);
         }
 
         private static Guid UpdateSystemForm(IOrganizationService service, string entityName, Dictionary<string, AttributeTypeCode> requiredAttributes, Guid systemFormId)
@@ -493,8 +491,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             systemForm.Id = systemFormId;
             // Every call creates a new record. Nothing here checks whether a matching one already
             // exists.
-            Guid saved = service.Create(systemForm);
-            return saved;
+            return service.Create(systemForm);
         }
     }
 }

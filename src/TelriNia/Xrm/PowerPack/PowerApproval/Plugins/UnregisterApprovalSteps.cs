@@ -67,14 +67,14 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 tracingService.Trace("Exception: {0}", ipee.ToString());
                 // Rethrowing keeps the original message and inner exception while the full text
                 // goes to the trace log.
-                throw new InvalidPluginExecutionException(ipee.Message.ToString(), ipee);
+                throw new InvalidPluginExecutionException(ipee.Message, ipee);
             }
             catch (Exception ex)
             {
                 tracingService.Trace("Exception in plugin: {0}", ex.ToString());
                 // Any other exception is wrapped so the platform reports it to the user and rolls
                 // back the operation.
-                throw new InvalidPluginExecutionException("Exception in plugin: " + ex.Message.ToString(), ex);
+                throw new InvalidPluginExecutionException("Exception in plugin: " + ex.Message, ex);
             }
         }
 
@@ -142,11 +142,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
         {
             trace.Trace("Begin Delete Plugin Fields....", new object[0]);
 
-            ExecuteMultipleRequest requestWithResults = null;
-
             // ContinueOnError is false, so the first failing delete stops the rest of that
             // entity's batch and raises an error.
-            requestWithResults = new ExecuteMultipleRequest()
+            ExecuteMultipleRequest requestWithResults = new ExecuteMultipleRequest()
             {
                 Settings = new ExecuteMultipleSettings()
                 {
@@ -240,8 +238,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
         private static List<string> RetrieveRelatedEntities(IOrganizationService orgSvc)
         {
             List<string> CRMEntityNames = new List<string>();
-            string fetchQuery = string.Empty;
-            fetchQuery = @" 
+            string fetchQuery = @" 
                             <fetch mapping='logical'>
                                 <entity name='mdm_monitoredentity'>
                                     <attribute name='mdm_name' />
