@@ -126,8 +126,8 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             //Target approval record - Guid, lookup
 
             EntityReference targetReference = Helper.GetAttributeValue<EntityReference>("pa_regarding", approvalRecord, preImageApprovalRecord, null);
-            EntityReference lastReference = Helper.GetAttributeValue<EntityReference>("pa_approver", approvalRecord, preImageApprovalRecord, null);
-            EntityReference caller = Helper.GetAttributeValue<EntityReference>("pa_requestedby", approvalRecord, preImageApprovalRecord, null);
+            EntityReference approver = Helper.GetAttributeValue<EntityReference>("pa_approver", approvalRecord, preImageApprovalRecord, null);
+            EntityReference requester = Helper.GetAttributeValue<EntityReference>("pa_requestedby", approvalRecord, preImageApprovalRecord, null);
             // A missing level is treated as 0, so the update below writes 1 for it.
             int? currentLevel = Helper.GetAttributeValue<int?>("pa_level", approvalRecord, preImageApprovalRecord, null);
 
@@ -139,12 +139,12 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 throw new InvalidPluginExecutionException("Regarding object not set on approval record");
             }
 
-            if (lastReference == null)
+            if (approver == null)
             {
                 throw new InvalidPluginExecutionException("Approver user not set on approval record");
             }
 
-            if (caller == null)
+            if (requester == null)
             {
                 throw new InvalidPluginExecutionException("Requested by user not set on approval record");
             }
@@ -153,9 +153,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
 
             // If the query finds an approved record with a level above 0, the whole save is
             // rejected. When the highest approved level is 0 or nothing is found, it passes.
-            bool final = IsLastApprovalLevel(service, approvalRecord.ToEntityReference());
+            bool laterLevelApproved = HasApprovedLaterLevel(service, approvalRecord.ToEntityReference());
                 
-            if (final)
+            if (laterLevelApproved)
             {
                 throw new InvalidPluginExecutionException("Not latest approval : make sure that the latest approval is approved.");
             }
@@ -170,8 +170,8 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 // The level is written before the emails are created. The emails use the level
                 // from before the increment; for example, a record at 2 is updated to 3 and its
                 // emails carry 2.
-                DeleteApprovalRecord(service, approvalRecord, currentLevel);
-                SendDecisionMail(service, tracer, approvalRecord.ToEntityReference(), lastReference, caller, currentLevel, approvalWorkFlows);
+                IncreaseApprovalLevel(service, approvalRecord, currentLevel);
+                SendDecisionMail(service, tracer, approvalRecord.ToEntityReference(), approver, requester, currentLevel, approvalWorkFlows);
             }
         }
 
@@ -181,12 +181,12 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         /// <param name="service">instance of crm service</param>
         /// <param name="tracer">instance of tracing service</param>
         /// <param name="currentApprovalRecord">reference of current approval record</param>
-        /// <param name="targetRecord">reference of the approver set on the approval record</param>
-        /// <param name="lastStepOwner">reference of the user who requested the approval</param>
+        /// <param name="approver">reference of the approver set on the approval record</param>
+        /// <param name="requester">reference of the user who requested the approval</param>
         /// <param name="currentApprovalLevel">current level or hierarchial progression of the approval record</param>
         /// <param name="lstApprovalWorkFlow">list of approval flow</param>
-        private static void SendDecisionMail(IOrganizationService service, ITracingService tracer, EntityReference currentApprovalRecord, EntityReference targetRecord,            
-                                             EntityReference lastStepOwner, int? currentApprovalLevel, List<Entity> lstApprovalWorkFlow)
+        private static void SendDecisionMail(IOrganizationService service, ITracingService tracer, EntityReference currentApprovalRecord, EntityReference approver,            
+                                             EntityReference requester, int? currentApprovalLevel, List<Entity> lstApprovalWorkFlow)
         {
 
             ExecuteMultipleRequest req = new ExecuteMultipleRequest()
@@ -228,10 +228,8 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 }
 
                 tracer.Trace("Befor get value for email response and sender");
-                // The arguments are passed by position. lastStepOwner, the requester, fills the
-                // callee's caller slot, and the row's own pa_lastapprovalid fills its lastStepOwner
-                // slot, which option 936710001 uses.
-                EntityReference emailResponse = GetReceipientAndSender(service, tracer, targetRecord, lastStepOwner, approvalFlow.GetAttributeValue<object>("pa_lastapprovalid") as EntityReference, approvalFlow);
+                // The row's own pa_lastapprovalid is the fixed approver that option 936710001 uses.
+                EntityReference emailResponse = GetRecipientAndSender(service, tracer, approver, requester, approvalFlow.GetAttributeValue<object>("pa_lastapprovalid") as EntityReference, approvalFlow);
 
                 if (emailResponse != null)
                 {
@@ -249,11 +247,10 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                        email.Attributes["pa_from"] = emailResponse;
                     }
                 }
-                // lastStepOwner is the requester passed in from EngineStart, which has already
-                // been checked for null there.
-                if (lastStepOwner != null)
+                // The requester has already been checked for null in EngineStart.
+                if (requester != null)
                 {
-                    email.Attributes["pa_requestedby"] = lastStepOwner;
+                    email.Attributes["pa_requestedby"] = requester;
                 }
                 #endregion
 
@@ -277,13 +274,13 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         /// </summary>
         /// <param name="service">object of crm service</param>
         /// <param name="tracer">instance of tracing service</param>
-        /// <param name="targetRecord">reference of the approver</param>
-        /// <param name="caller">reference of the user who requested the approval</param>
-        /// <param name="lastStepOwner">fixed user or queue set on the approval flow record</param>
+        /// <param name="approver">reference of the approver</param>
+        /// <param name="requester">reference of the user who requested the approval</param>
+        /// <param name="fixedApprover">fixed user or queue set on the approval flow record</param>
         /// <param name="approvalFlow">approval flow record</param>
         /// <returns>entity reference of either user or queue</returns>
-        private static EntityReference GetReceipientAndSender(IOrganizationService service, ITracingService tracer, EntityReference targetRecord,
-                                                              EntityReference caller, EntityReference lastStepOwner, Entity approvalFlow)
+        private static EntityReference GetRecipientAndSender(IOrganizationService service, ITracingService tracer, EntityReference approver,
+                                                             EntityReference requester, EntityReference fixedApprover, Entity approvalFlow)
         {
             EntityReference email = null;
 
@@ -298,22 +295,22 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
             if (opset.Value == 936710003) //current record's previously approved owner
             {
                 tracer.Trace("Before get PreviousApprovedID");
-                email = GetUserOrQueueID(service, tracer, targetRecord);
+                email = GetUserOrQueueID(service, tracer, approver);
             }
             else if (opset.Value == 936710002) //user or team
             {
                 tracer.Trace("Before get AccountTeamID");
-                email = GetUserOrQueueID(service, tracer, caller);
+                email = GetUserOrQueueID(service, tracer, requester);
             }
             else if (opset.Value == 936710001)//fixed user /queue referencee
             {
                 tracer.Trace("Before get simpleQueueAndUserID");
                 // For this option, the value used is the reference stored on the flow row itself.
-                if (lastStepOwner == null || lastStepOwner.Id == Guid.Empty)
+                if (fixedApprover == null || fixedApprover.Id == Guid.Empty)
                 {
                     throw new InvalidPluginExecutionException("Approver (user/queue) set on approval flow is null");
                 }
-                email = GetUserOrQueueID(service, tracer, lastStepOwner);
+                email = GetUserOrQueueID(service, tracer, fixedApprover);
             }
             else if (opset.Value == 936710000) // flow result
             {
@@ -395,7 +392,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         /// <param name="service">object of crm service</param>
         /// <param name="approvalRecord">approval record</param>
         /// <param name="currentLevel">current hierarchial level</param>
-        private static void DeleteApprovalRecord(IOrganizationService service, Entity approvalRecord, int? currentLevel)
+        private static void IncreaseApprovalLevel(IOrganizationService service, Entity approvalRecord, int? currentLevel)
         {
             Entity entity = new Entity(approvalRecord.LogicalName, approvalRecord.Id);
              // currentLevel always has a value here because EngineStart defaults it to 0, so the
@@ -412,25 +409,25 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         /// <returns>list of approval flow entities</returns>
         private static List<Entity> RetrieveApprovalFlowDetails(IOrganizationService service, EntityReference myEntityReference)
         {
-            var accountQuery = new QueryExpression("pa_approvalflow");
+            var approvalFlowQuery = new QueryExpression("pa_approvalflow");
             ColumnSet set = new ColumnSet();
 
             set.AddColumns("pa_lastapprovalid", "pa_cc");
             set.AddColumns("pa_lastapprovalref", "pa_to");
             set.AddColumns("pa_from", "pa_regardingobjectid");
             set.AddColumns("pa_cc");
-            accountQuery.ColumnSet = set;
+            approvalFlowQuery.ColumnSet = set;
 
             // The filter matches only the id, not the entity type of the regarding reference.
-            accountQuery.Criteria.AddCondition("pa_regarding", ConditionOperator.Equal, myEntityReference.Id);
+            approvalFlowQuery.Criteria.AddCondition("pa_regarding", ConditionOperator.Equal, myEntityReference.Id);
             // The emails are built in this order.
-            accountQuery.AddOrder("pa_lastapprovalid", OrderType.Ascending);
+            approvalFlowQuery.AddOrder("pa_lastapprovalid", OrderType.Ascending);
             // NoLock reads without waiting on locks, so flow rows changed in another open
             // transaction may be seen in their uncommitted state.
-            accountQuery.NoLock = true;
+            approvalFlowQuery.NoLock = true;
 
             // Paging collects all matching rows, not just the first page.
-            return Helper.GetRecordsByPaging(service, accountQuery);
+            return Helper.GetRecordsByPaging(service, approvalFlowQuery);
 
         }
 
@@ -440,7 +437,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         /// <param name="service">object of crm service</param>
         /// <param name="myEntityReference">approval record</param>
         /// <returns></returns>
-        private static bool IsLastApprovalLevel(IOrganizationService service, EntityReference myEntityReference)
+        private static bool HasApprovedLaterLevel(IOrganizationService service, EntityReference myEntityReference)
         {
             int count = 0;
 
@@ -459,14 +456,14 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                                 </fetch>";
 
 
-            EntityCollection serverProfiles = service.RetrieveMultiple(new FetchExpression(string.Format(CultureInfo.InvariantCulture, fetchXML,
+            EntityCollection approvals = service.RetrieveMultiple(new FetchExpression(string.Format(CultureInfo.InvariantCulture, fetchXML,
              myEntityReference.LogicalName, myEntityReference.Id.ToString())));
 
-            if (serverProfiles != null && serverProfiles.Entities.Count > 0)
+            if (approvals != null && approvals.Entities.Count > 0)
             {
                 // The aliased value is read as an int, so pa_level must be a whole-number column.
-                if (serverProfiles[0].Contains("approvallevel") && serverProfiles[0]["approvallevel"] != null)
-                    count = (int)((AliasedValue)serverProfiles[0]["approvallevel"]).Value;
+                if (approvals[0].Contains("approvallevel") && approvals[0]["approvallevel"] != null)
+                    count = (int)((AliasedValue)approvals[0]["approvallevel"]).Value;
             }
             else
             {
