@@ -152,23 +152,21 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             else
             {
                 //Complete Approval Process Step
-                UpdateSatusReason(service, entityProcessInstance, Enums.ApprovalStepInstanceStatusCode.Approved);
+                UpdateStatusReason(service, entityProcessInstance, Enums.ApprovalStepInstanceStatusCode.Approved);
             }
 
         }
 
         /// <summary>
-        /// UpdateSatusReason
+        /// UpdateStatusReason
         /// </summary>
         /// <param name="service">Org Svc</param>
-        /// <param name="entityReferenceApprovalStepInstance">EntityRef</param>
+        /// <param name="entityProcessInstance">Process Instance</param>
         /// <param name="approvalStepInstanceStatusCode">Enum</param>
-        private static void UpdateSatusReason(IOrganizationService service, EntityReference entityReferenceApprovalStepInstance, Enums.ApprovalStepInstanceStatusCode approvalStepInstanceStatusCode)
+        private static void UpdateStatusReason(IOrganizationService service, EntityReference entityProcessInstance, Enums.ApprovalStepInstanceStatusCode approvalStepInstanceStatusCode)
         {
-            // Updates the process instance named by the reference, not a step instance, although
-            // the parameter name says otherwise.
-            Entity entity = new Entity(entityReferenceApprovalStepInstance.LogicalName);
-            entity.Id = entityReferenceApprovalStepInstance.Id;
+            Entity entity = new Entity(entityProcessInstance.LogicalName);
+            entity.Id = entityProcessInstance.Id;
             entity[Resource_PowerApprovalPlugins.ProcessInstanceStatusCode] = new OptionSetValue((int)approvalStepInstanceStatusCode);
 
             service.Update(entity);
@@ -199,9 +197,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
         /// RejectStep
         /// </summary>
         /// <param name="service">Svc</param>
-        /// <param name="entity">Step Instance</param>
-        /// <param name="entityReference">Process Instance</param>
-        private static void RejectStep(IOrganizationService service, Entity entity, EntityReference entityReference)
+        /// <param name="target">Step Instance</param>
+        /// <param name="entityProcessInstance">Process Instance</param>
+        private static void RejectStep(IOrganizationService service, Entity target, EntityReference entityProcessInstance)
         {
             // Every other open step of the process is found with no ordering, since they are all
             // cancelled together.
@@ -209,8 +207,8 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             installExpression.ColumnSet = new ColumnSet(Resource_PowerApprovalPlugins.StepInstanceExecutionOrder,
                                                             Resource_PowerApprovalPlugins.ApprovalBase);
 
-            installExpression.Criteria.AddCondition(Resource_PowerApprovalPlugins.ApprovalProcessInstance, ConditionOperator.Equal, entityReference.Id);
-            installExpression.Criteria.AddCondition(Resource_PowerApprovalPlugins.ApprovalStepInstanceBase, ConditionOperator.NotEqual, entity.Id);
+            installExpression.Criteria.AddCondition(Resource_PowerApprovalPlugins.ApprovalProcessInstance, ConditionOperator.Equal, entityProcessInstance.Id);
+            installExpression.Criteria.AddCondition(Resource_PowerApprovalPlugins.ApprovalStepInstanceBase, ConditionOperator.NotEqual, target.Id);
             installExpression.Criteria.AddCondition(Resource_PowerApprovalPlugins.StepState, ConditionOperator.Equal, (int)Enums.ApprovalProcessStepInstanceState.Open);
             installExpression.NoLock = true;
 
@@ -230,7 +228,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 }
             }
             //Reject the Step
-            UpdateSatusReason(service, entityReference, Enums.ApprovalStepInstanceStatusCode.Rejected);
+            UpdateStatusReason(service, entityProcessInstance, Enums.ApprovalStepInstanceStatusCode.Rejected);
 
         }
 
