@@ -95,7 +95,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 // excludes nothing and every step with the same order on the record counts as a
                 // duplicate.
                 EntityCollection collection
-                    = GetPowerApprovalName(service, context.PrimaryEntityId, entity, executionOrder);
+                    = GetStepsWithSameExecutionOrder(service, context.PrimaryEntityId, entity, executionOrder);
 
                 // Any match at all, even a single one, blocks the save.
                 if (collection != null && collection.Entities.Count > 0)
@@ -134,21 +134,21 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
         }
 
         /// <summary>
-        /// GetPowerApprovalName
+        /// GetStepsWithSameExecutionOrder
         /// </summary>
         /// <param name="crmService">Svc</param>
-        /// <param name="entity2Id">Id</param>
+        /// <param name="currentStepId">Id</param>
         /// <param name="entityReference">Reference</param>
         /// <param name="executionOrder">Execution Order</param>
         /// <returns>EntityCollection</returns>
-        private static EntityCollection GetPowerApprovalName(IOrganizationService crmService, Guid entity2Id, EntityReference entityReference, int? executionOrder)
+        private static EntityCollection GetStepsWithSameExecutionOrder(IOrganizationService crmService, Guid currentStepId, EntityReference entityReference, int? executionOrder)
         {
             // Finds other steps on the same record with the same execution order, leaving out the
             // step being saved.
             QueryExpression query = new QueryExpression(Resource_PowerApprovalPlugins.Entity_383);
             query.Criteria.AddCondition(Resource_PowerApprovalPlugins.ExecutionOrder, ConditionOperator.Equal, executionOrder);
             query.Criteria.AddCondition(Resource_PowerApprovalPlugins.Entity, ConditionOperator.Equal, entityReference.Id);
-            query.Criteria.AddCondition(Resource_PowerApprovalPlugins.Primary_Entity_Id, ConditionOperator.NotEqual, entity2Id);
+            query.Criteria.AddCondition(Resource_PowerApprovalPlugins.Primary_Entity_Id, ConditionOperator.NotEqual, currentStepId);
             query.Criteria.AddCondition(Resource_PowerApprovalPlugins.Entity, ConditionOperator.Equal, entityReference.Id);
             // NoLock reads without taking locks, so a step saved at the same moment by another
             // request may be missed or counted.
