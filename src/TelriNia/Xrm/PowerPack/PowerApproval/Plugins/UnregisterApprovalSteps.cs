@@ -54,11 +54,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 // without deleting anything.
                 if (context.Stage == (int)Enums.SdkStepStage.PreValidation)
                 {
-                    // STEP: Delete Plugin Steps
                     DeletePluginSteps(service, tracingService);
                     tracingService.Trace("delete steps complete", new object[0]);
 
-                    // STEP: Delete Custom Fields
                     DeleteAttributes(service, tracingService);
                 }
             }
@@ -87,9 +85,9 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
         {
             string returnString = string.Empty;
             Guid pluginStepId;
-            Guid pluginImageId;
+            Guid createStepId;
             EntityCollection entities = new EntityCollection();
-            EntityCollection Images = new EntityCollection();
+            EntityCollection createSteps = new EntityCollection();
             IDictionary<string, string> pluginStepdefinitions = new Dictionary<string, string>();
             pluginStepdefinitions.Add(PluginConstants.APPROVALPROCESSENGINE_PLUGINTYPENAME, PluginConstants.APPROVALPROCESSENGINE_PLUGINTYPENAME);
             pluginStepdefinitions.Add(PluginConstants.APPROVALENTITYLIST_PLUGINTYPENAME, PluginConstants.APPROVALENTITYLIST_PLUGINTYPENAME);
@@ -100,7 +98,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 // Each type name is passed as both lookup arguments, because the dictionary maps
                 // every name to itself.
                 entities = Helper.Plugin.GetMessageProcessingStep(orgSvc, pair.Key, pair.Value, "Update");
-                Images = Helper.Plugin.GetMessageProcessingStep(orgSvc, pair.Key, pair.Value, "Create");                
+                createSteps = Helper.Plugin.GetMessageProcessingStep(orgSvc, pair.Key, pair.Value, "Create");                
                 // A step is deleted only when exactly one matches; zero or several matches leave
                 // the steps in place without error.
                 if (entities.Entities.Count == 1)
@@ -113,10 +111,10 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
 
                 // The second lookup uses the Create message, so this branch deletes the Create
                 // step of the same plug-in type.
-                if (Images.Entities.Count == 1)
+                if (createSteps.Entities.Count == 1)
                 {
-                    pluginImageId = (Guid)Images.Entities[0].Attributes["sdkmessageprocessingstepid"];
-                    EntityCollection ec = Helper.Plugin.GetMessageImage(orgSvc, pluginImageId);
+                    createStepId = (Guid)createSteps.Entities[0].Attributes["sdkmessageprocessingstepid"];
+                    EntityCollection ec = Helper.Plugin.GetMessageImage(orgSvc, createStepId);
                     // The step's image is deleted before the step itself, so the step is never
                     // removed while an image still points to it; only the first image found is
                     // deleted.
@@ -125,7 +123,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                         Entity imageEntity = ec.Entities[0];
                         orgSvc.Delete("sdkmessageprocessingstepimage", imageEntity.Id);
                     }
-                    returnString = Helper.Plugin.DeleteStepProcessing(orgSvc, pluginImageId);
+                    returnString = Helper.Plugin.DeleteStepProcessing(orgSvc, createStepId);
 
                     if (returnString != "Success")
                         throw new Exception("Error deleting plugin steps message bus:" + returnString);
@@ -165,7 +163,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 trace.Trace("Check if approvalstatus field already exist if so remove it first", new object[0]);
                 // The EnableForApproval Create step for this entity is removed before its fields
                 // are deleted.
-                RemoveMultipleRecordFields(orgSvc, sEntityName);
+                RemoveEnableForApprovalCreateStep(orgSvc, sEntityName);
 
                 trace.Trace("Remove Custom fields from Entity...", new object[0]);
                 List<AttributeMetadata> availableAttributes = Helper.GetAllAttributeMetadata(orgSvc, sEntityName);
@@ -258,11 +256,11 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
         }
         
         /// <summary>
-        /// Removes the multiple record fields.
+        /// Removes the EnableForApproval Create step of the entity.
         /// </summary>
         /// <param name="orgSvc">The organization service.</param>
         /// <param name="entityName">Name of the entity.</param>
-        private static void RemoveMultipleRecordFields(IOrganizationService orgSvc, string entityName)
+        private static void RemoveEnableForApprovalCreateStep(IOrganizationService orgSvc, string entityName)
         {
             string returnString = string.Empty;
             Guid pluginStepId;            
