@@ -68,13 +68,13 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         /// </summary>
         public static Dictionary<string, AttributeTypeCode> GetFieldsNeeded()
         {
-            Dictionary<string, AttributeTypeCode> lrslst = new Dictionary<string, AttributeTypeCode>();
-            lrslst.Add("ownerid", AttributeTypeCode.Lookup);
-            lrslst.Add("name", AttributeTypeCode.String);
-            lrslst.Add("poappr_recordurl", AttributeTypeCode.Picklist);
-            lrslst.Add("displayname", AttributeTypeCode.Lookup);
-            lrslst.Add("poappr_approversemailids", AttributeTypeCode.Owner);
-            return lrslst;
+            Dictionary<string, AttributeTypeCode> fieldsNeeded = new Dictionary<string, AttributeTypeCode>();
+            fieldsNeeded.Add("ownerid", AttributeTypeCode.Lookup);
+            fieldsNeeded.Add("name", AttributeTypeCode.String);
+            fieldsNeeded.Add("poappr_recordurl", AttributeTypeCode.Picklist);
+            fieldsNeeded.Add("displayname", AttributeTypeCode.Lookup);
+            fieldsNeeded.Add("poappr_approversemailids", AttributeTypeCode.Owner);
+            return fieldsNeeded;
         }
         /// <summary>
         /// Looks up the licence key for the "PowerApproval" row of the configuration entity and
@@ -167,10 +167,10 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
                 {
                     if (string.IsNullOrEmpty(erfEntityRecord.Name))
                     {
-                        Entity customer = service.Retrieve(erfEntityRecord.LogicalName, erfEntityRecord.Id, new ColumnSet(fieldName));
-                        if (null != customer && customer.Attributes.Contains(fieldName))
+                        Entity record = service.Retrieve(erfEntityRecord.LogicalName, erfEntityRecord.Id, new ColumnSet(fieldName));
+                        if (null != record && record.Attributes.Contains(fieldName))
                         {
-                            erfEntityRecord.Name = customer.Attributes[fieldName].ToString();
+                            erfEntityRecord.Name = record.Attributes[fieldName].ToString();
                         }
                     }
                 }
