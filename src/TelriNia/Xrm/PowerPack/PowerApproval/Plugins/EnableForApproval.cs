@@ -356,7 +356,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
                 }
                 else
                 {
-                    UpdateSystemForm(service, entityName, requiredAttributes, approvalSystemForm);
+                    CreateSystemForm(service, entityName, requiredAttributes, approvalSystemForm);
                     tracer.Trace("System form created with id {0}", new object[] { "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", entityName });
                 }
                 return;
@@ -395,14 +395,14 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             }
 
             //Only filter on the approval status attribute
-            var requiredAttributes2 = requiredAttributes.Where(x => x.Key == "ppp_fa_approvalstatus").ToDictionary(t => t.Key, t => t.Value);
+            var filteringAttributes = requiredAttributes.Where(x => x.Key == "ppp_fa_approvalstatus").ToDictionary(t => t.Key, t => t.Value);
 
             //Add a new request step
-            CreateApprovalProcessingStep(service, entityName, "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", pluginMessageId, pluginTypeId, sdkMessageFilterId, requiredAttributes2);
+            CreateApprovalProcessingStep(service, entityName, "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", pluginMessageId, pluginTypeId, sdkMessageFilterId, filteringAttributes);
             tracer.Trace("Step 1 created for plugin", new object[] { "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", entityName });
 
             //Create a system form for the entity
-            saved = UpdateSystemForm(service, entityName, requiredAttributes, approvalSystemForm);
+            saved = CreateSystemForm(service, entityName, requiredAttributes, approvalSystemForm);
             tracer.Trace("System form created with id {0}", new object[] { "TelriNia.Xrm.PowerPack.PowerApproval.Plugins.EnableForApproval", entityName });
         }
 
@@ -421,7 +421,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             return Guid.Empty;
         }
 
-        private static Guid GetDefaultSystemForm(IOrganizationService service, Guid obj)
+        private static Guid GetDefaultSystemForm(IOrganizationService service, Guid systemFormId)
         {
             // Create a query to find systemform records.
             QueryExpression systemFormQuery = new QueryExpression("systemform");
@@ -431,7 +431,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
 
             //Add a restriction.
             systemFormQuery.Criteria.AddCondition("systemformid",
-            ConditionOperator.Equal, obj);
+            ConditionOperator.Equal, systemFormId);
 
             // NoLock reads without taking shared locks, so this lookup does not wait on other
             // transactions.
@@ -475,7 +475,7 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval.Plugins
             return service.Create(sdkmessageprocessingstep1);
         }
 
-        private static Guid UpdateSystemForm(IOrganizationService service, string entityName, Dictionary<string, AttributeTypeCode> requiredAttributes, Guid systemFormId)
+        private static Guid CreateSystemForm(IOrganizationService service, string entityName, Dictionary<string, AttributeTypeCode> requiredAttributes, Guid systemFormId)
         {
             Entity systemForm = new Entity();
             systemForm.LogicalName = "systemform";
