@@ -29,7 +29,6 @@ namespace TelriNia.Xrm.PowerPack.PowerApproval
         #endregion "Public Members"
 
         #region "Exception Messages"
-        //Exception 'A'
         /// <summary>
         /// Containing exception string if context couldn’t be obtained.
         /// </summary>
